@@ -1,0 +1,7 @@
+namespace IdleCloser.Common.Protocol
+{
+    public static class Transmission
+    {
+        public const int PORT = 18752;
+    }
+}

@@ -1,0 +1,21 @@
+using IdleCloser.Common;
+using System.Diagnostics;
+
+namespace IdleCloser.Server
+{
+	internal class EventLogLogger : ILogger
+	{
+		public EventLogLogger()
+		{
+			_eventLog = new EventLog();
+			_eventLog.Source = "IdleSoftwareCloser Server";
+		}
+		
+		public void Log(string message, params object[] args)
+		{
+			_eventLog.WriteEntry(string.Format(message, args));
+		}
+		
+		EventLog _eventLog;
+	}
+}
