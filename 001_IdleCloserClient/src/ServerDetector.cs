@@ -20,7 +20,7 @@ namespace IdleCloser.Client
                 IPEndPoint sender;
                 while (true)
                 {
-                    Helpers.Send(udp, Protocol.Discovery.SERVER_ADDRESS_REQUEST, BROADCAST_END_POINT);
+                    Helpers.Send(udp, Common.Protocol.Discovery.SERVER_ADDRESS_REQUEST, BROADCAST_END_POINT);
                     var data = TryReceive(udp, out sender);
                     // After a timeout it waits another interval, so broadcasts are about ten
                     // seconds apart.
@@ -32,7 +32,7 @@ namespace IdleCloser.Client
 
                     // Datagrams that are not the exact answer are ignored and the request is sent
                     // again.
-                    if (data.SequenceEqual(Protocol.Discovery.SERVER_ANSWER))
+                    if (data.SequenceEqual(Common.Protocol.Discovery.SERVER_ANSWER))
                         break;
                 }
 
@@ -60,7 +60,9 @@ namespace IdleCloser.Client
             }
         }
 
-        private static readonly IPEndPoint BROADCAST_END_POINT = new IPEndPoint(IPAddress.Broadcast, 18751);
+        // IDLECLOSER_DISCOVERY_ADDRESS, when set, replaces the broadcast address (e.g. 127.0.0.1).
+        private static readonly IPEndPoint BROADCAST_END_POINT = new IPEndPoint(
+            IPAddress.Parse(Environment.GetEnvironmentVariable("IDLECLOSER_DISCOVERY_ADDRESS") ?? "255.255.255.255"), 18751);
         private const int SEND_REQUEST_INTERVAL = 5000;
     }
 }
