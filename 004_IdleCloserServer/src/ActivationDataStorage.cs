@@ -67,7 +67,7 @@ namespace IdleCloser.Server
 	internal static class ActivationDataStorage
 	{
 		static string _registryKeyName = null;
-		static string RegistryKeyName
+		internal static string RegistryKeyName
 		{
 			get
 			{
@@ -177,15 +177,15 @@ namespace IdleCloser.Server
 		public ActivationResult TryActivate(SerialKey serial)
 		{
 			if (_info.Status == ActivationStatus.Activated) {
-				return ActivationResult.AlreadyActivated;
+				return ActivationResult.ActivationImpossible;
 			}
 			
 			if (!ValidateKey(serial)) {
-				return ActivationResult.InvalidCredentials;
+				return ActivationResult.BadSerial;
 			}
 			
 			if (_keys.Any(x => x.WholeKey == serial.WholeKey)) {
-				return ActivationResult.KeyAlreadyEntered;
+				return ActivationResult.SerialAlreadyUsed;
 			}
 			
 			_keys.Add(serial);

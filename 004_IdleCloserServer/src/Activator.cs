@@ -21,14 +21,14 @@ namespace IdleCloser.Server
 		public ActivationResult TryActivate(SerialKey serial)
 		{
 			if (_broken) {
-				return ActivationResult.AlreadyActivated;
+				return ActivationResult.ActivationImpossible;
 			}
 			
 			var status = _data.TryActivate(serial);
 			SaveData();
 			
 			if (_broken) {
-				return ActivationResult.AlreadyActivated;
+				return ActivationResult.ActivationImpossible;
 			} else {
 				return status;
 			}

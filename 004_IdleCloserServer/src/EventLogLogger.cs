@@ -8,13 +8,15 @@ namespace IdleCloser.Server
 		public EventLogLogger()
 		{
 			_eventLog = new EventLog();
-			_eventLog.Source = "IdleSoftwareCloser Server";
+			_eventLog.Source = Source;
 		}
 		
 		public void Log(string message, params object[] args)
 		{
 			_eventLog.WriteEntry(string.Format(message, args));
 		}
+		
+		public const string Source = "IdleSoftwareCloser Server";
 		
 		EventLog _eventLog;
 	}
