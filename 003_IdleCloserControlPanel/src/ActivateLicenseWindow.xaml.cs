@@ -102,11 +102,11 @@ namespace IdleCloser.ControlPanel {
 		string Explanation(ActivationResult result)
 		{
 			switch (result) {
-				case ActivationResult.InvalidKey:
+				case ActivationResult.BadSerial:
 					return "Entered key is not valid.";
 				case ActivationResult.ActivationImpossible:
 					return "Activation is impossible at the current moment. Check Licenses tab.";
-				case ActivationResult.KeyAlreadyRegistered:
+				case ActivationResult.SerialAlreadyUsed:
 					return "Entered key is already registered.";
 				case ActivationResult.Success:
 					return "License is successfully activated!";

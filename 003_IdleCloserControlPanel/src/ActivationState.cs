@@ -55,9 +55,9 @@ namespace IdleCloser.ControlPanel
 					// shows an empty status.
 					switch (info.Failure)
 					{
-						case ActivationFailure.InconsistentTime:
+						case ActivationFailure.InconsitentSystemTime:
 							return "Activation is broken";
-						case ActivationFailure.InvalidInfo:
+						case ActivationFailure.InformationCorrupted:
 							return "Activation is broken";
 						default:
 							return "";
@@ -76,10 +76,10 @@ namespace IdleCloser.ControlPanel
 					if (info.Status == ActivationStatus.Expired)
 						return "License period is over. Server will not close applications until you enter an activation key.";
 					return "";
-				case ActivationFailure.InconsistentTime:
+				case ActivationFailure.InconsitentSystemTime:
 					return "Server is stopped because system time behaves inconsistently on the server. "
 						+ "If you don't know what might cause this, contact the support.";
-				case ActivationFailure.InvalidInfo:
+				case ActivationFailure.InformationCorrupted:
 					return "Activation information is corrupted. If you don't know what might cause this, contact the support.";
 				default:
 					return "";

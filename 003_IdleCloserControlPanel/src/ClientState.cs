@@ -21,8 +21,8 @@ namespace IdleCloser.ControlPanel
             MachineName = machineName;
             UserName = userName;
 
-            // Replaces every occurrence of the machine name, not only the prefix.
-            UserShortName = userName.StartsWith(machineName) ? userName.Replace(machineName, ".") : userName;
+            // Only the leading machine name is replaced.
+            UserShortName = userName.StartsWith(machineName) ? "." + userName.Substring(machineName.Length) : userName;
         }
 
         public ClientState(AdminClientInfo c) : this(c.IPAddress, c.MachineName, c.UserName) { }

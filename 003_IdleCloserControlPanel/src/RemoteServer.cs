@@ -197,7 +197,7 @@ namespace IdleCloser.ControlPanel
 
         private void ProcessAdminRequestAnswer(int _, AdminRequestAnswer answer)
         {
-            if (answer.Result == AdminRequestResult.OK)
+            if (answer.Result == AdminRequestResult.Granted)
             {
                 LoggedIn = true;
             }

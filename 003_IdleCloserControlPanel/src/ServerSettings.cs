@@ -24,9 +24,10 @@ namespace IdleCloser.ControlPanel {
 			get { return _searchByWindowTitlePart; }
 			set {
 				EnsureSearchCriteriaAvailable();
-				// The setter ignores the value: any assignment, true or false, switches to title
-				// search with the current string.
-				SearchCriteria = ProcessSearchCriteria.SearchByTitlePart(SearchString);
+				// True picks title search, false path search, with the current string.
+				SearchCriteria = value
+					? ProcessSearchCriteria.SearchByTitlePart(SearchString)
+					: ProcessSearchCriteria.SearchByPathPart(SearchString);
 			}
 		}
 
@@ -34,8 +35,10 @@ namespace IdleCloser.ControlPanel {
 			get { return _searchByExecutablePathPart; }
 			set {
 				EnsureSearchCriteriaAvailable();
-				// Like SearchByWindowTitlePart, any assigned value switches to path search.
-				SearchCriteria = ProcessSearchCriteria.SearchByPathPart(SearchString);
+				// True picks path search, false title search.
+				SearchCriteria = value
+					? ProcessSearchCriteria.SearchByPathPart(SearchString)
+					: ProcessSearchCriteria.SearchByTitlePart(SearchString);
 			}
 		}
 
@@ -92,9 +95,9 @@ namespace IdleCloser.ControlPanel {
 			set {
 				EnsureCpuCloseSettingsAvailable();
 				// Only the thresholds here are kept; the bool maps to the mode enum, e.g. true
-				// gives SingleCore.
+				// gives RelativeSingleCore.
 				CpuCloseSettings = new CpuCloseSettings(_delayCloseOfCpuActiveProcesses, _cpuUsageThreshold,
-				                                        value ? CpuThresholdMode.SingleCore : CpuThresholdMode.WholeProcessor);
+				                                        value ? CpuThresholdMode.RelativeSingleCore : CpuThresholdMode.RelativeEntireCpu);
 			}
 		}
 
@@ -102,7 +105,7 @@ namespace IdleCloser.ControlPanel {
 		/// Derived from the mirrored flag, so it always matches the last CpuCloseSettings applied.
 		/// </summary>
 		public CpuThresholdMode CpuThresholdMode {
-			get { return _cpuThresholdSingleCore ? CpuThresholdMode.SingleCore : CpuThresholdMode.WholeProcessor; }
+			get { return _cpuThresholdSingleCore ? CpuThresholdMode.RelativeSingleCore : CpuThresholdMode.RelativeEntireCpu; }
 		}
 
 		public CpuCloseSettings CpuCloseSettings {
@@ -134,9 +137,7 @@ namespace IdleCloser.ControlPanel {
 		void UpdateCpuCloseSettingsPartsTo(CpuCloseSettings settings) {
 			Update(ref _delayCloseOfCpuActiveProcesses, settings.DelayCloseOfCpuActiveProcesses, "DelayCloseOfCpuActiveProcesses");
 			Update(ref _cpuUsageThreshold, settings.CpuUsageThreshold, "CpuUsageThreshold");
-			// Notifies as "CpuThresholdMode" rather than "CpuThresholdSingleCore", so bindings to
-			// the bool property do not get a change event from here.
-			Update(ref _cpuThresholdSingleCore, settings.CpuThresholdMode == CpuThresholdMode.SingleCore, "CpuThresholdMode");
+			Update(ref _cpuThresholdSingleCore, settings.CpuThresholdMode == CpuThresholdMode.RelativeSingleCore, "CpuThresholdSingleCore");
 		}
 	}
 }

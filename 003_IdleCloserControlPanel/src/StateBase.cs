@@ -1,3 +1,5 @@
+using System;
+using System.Linq.Expressions;
 using IdleCloser.Common;
 
 namespace IdleCloser.ControlPanel
@@ -7,6 +9,12 @@ namespace IdleCloser.ControlPanel
     /// </summary>
     class StateBase : PropertyChangedNotifier
     {
-
+        /// <summary>
+        /// Names the property by an expression such as () => IdleTime.
+        /// </summary>
+        protected bool Update<T>(ref T property, T value, Expression<Func<T>> propertyExpression)
+        {
+            return Update(ref property, value, ((MemberExpression) propertyExpression.Body).Member.Name);
+        }
     }
 }
