@@ -125,7 +125,7 @@ namespace IdleCloser.Tests
                 ann.Send(new IdleStates(new[] { Idler(1, 40, 0.01f), Idler(2, 40, 0.5f), Idler(3, 10) }));
                 bob.Send(new IdleStates(new[] { Idler(4, 10) }));
 
-                Assert.Equal(new[] { 1 }, ann.Collect<KillRequest>(4).Select(k => k.ProcessId));
+                Assert.Equal(new[] { 1 }, ann.Collect<KillRequest>(3).Select(k => k.ProcessId));
                 Assert.Equal(new[] { 4 }, bob.Collect<KillRequest>(1).Select(k => k.ProcessId));
             }
         }
