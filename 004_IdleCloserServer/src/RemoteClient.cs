@@ -26,13 +26,10 @@ namespace IdleCloser.Server
 		public TimeSpan LiveTime { get { return DateTime.Now - _connectTime; } }
 		public bool Alive { get { return _stream.Alive; } }
 		
+		// Setting it sends it to the client
 		public ProcessSearchCriteria SearchCriteria
 		{
-			get { return _searchCriteria; }
-			set {
-				_searchCriteria = value;
-				Send(value);
-			}
+			set { Send(value); }
 		}
 		
 		public void Update(List<Message> messages)
@@ -77,7 +74,6 @@ namespace IdleCloser.Server
 		MessageStream         _stream;
 		ClientInfo            _info         = ClientInfo.Unknown;
 		IdleStates            _idleStates   = new IdleStates();
-		ProcessSearchCriteria _searchCriteria;
 		DateTime              _connectTime;
 		DateTime              _lastMessageTime;
 	}
