@@ -110,14 +110,28 @@ namespace IdleCloser.Tests
     /// </summary>
     sealed class Peer : IDisposable
     {
-        readonly TcpClient _tcp = new TcpClient();
+        readonly TcpClient _tcp;
         readonly MessageStream _stream;
         readonly Queue<Message> _unread = new Queue<Message>();
         DateTime _lastSent = DateTime.Now;
 
         public Peer(ClientInfo info)
         {
-            _tcp.Connect(IPAddress.Loopback, Transmission.PORT);
+            // The server answers discovery a moment before it accepts connections
+            for (int attempt = 0; _tcp == null; attempt++)
+            {
+                try
+                {
+                    _tcp = new TcpClient();
+                    _tcp.Connect(IPAddress.Loopback, Transmission.PORT);
+                }
+                catch (SocketException) when (attempt < 20)
+                {
+                    _tcp.Close();
+                    _tcp = null;
+                    Thread.Sleep(100);
+                }
+            }
             _stream = new MessageStream(_tcp);
             Send(info);
         }
