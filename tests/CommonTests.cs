@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using IdleCloser.Common;
@@ -57,7 +56,7 @@ namespace IdleCloser.Tests
 
                 var reader = new MessageStream(server);
                 SpinWait.SpinUntil(() => server.Available >= body.Length + 4, 5000);
-                Assert.Throws<SerializationException>(() => reader.TryRead());
+                Assert.Throws<MessageStreamException>(() => reader.TryRead());
                 Assert.True(reader.Broken);
             });
         }

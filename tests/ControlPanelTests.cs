@@ -161,6 +161,26 @@ namespace IdleCloser.Tests
         }
 
         [Fact]
+        public void DelayedMultiPropertyWatcherTakesAddsAndRemovesWhileUpdating()
+        {
+            var watcher = new DelayedMultiPropertyWatcher();
+            for (int i = 0; i < 100; i++)
+                watcher.Add<ClientAutoCloseSettings>(new ClientSettings(new ClientInfo("PC\\u" + i, "PC")), "ClientCloseSettings", TimeSpan.FromSeconds(1));
+            var editor = new Thread(() =>
+            {
+                for (int i = 0; i < 2000; i++)
+                {
+                    var settings = new ClientSettings(new ClientInfo("PC\\ann", "PC"));
+                    watcher.Add<ClientAutoCloseSettings>(settings, "ClientCloseSettings", TimeSpan.FromSeconds(1));
+                    watcher.RemoveMatches((x, _) => ReferenceEquals(x, settings));
+                }
+            });
+            editor.Start();
+            while (editor.IsAlive)
+                watcher.Update();
+        }
+
+        [Fact]
         public void ClientStateShortUserName()
         {
             Assert.Equal(".\\PCadmin", new ClientState(IPAddress.Loopback, "PC", "PC\\PCadmin").UserShortName);

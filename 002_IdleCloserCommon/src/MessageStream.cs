@@ -212,7 +212,7 @@ namespace IdleCloser.Common
 
         private bool IsKnownException(Exception ex)
         {
-            return ex is SocketException || ex is IOException;
+            return ex is SocketException || ex is IOException || ex is SerializationException;
         }
 
         private void BreakAndThrow(Exception ex)

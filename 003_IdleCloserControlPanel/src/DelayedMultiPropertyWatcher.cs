@@ -27,18 +27,21 @@ namespace IdleCloser.ControlPanel
                     target, targetProperty
                 );
 
-            if (_watchers.ContainsKey(targetPair))
-                throw new InvalidOperationException("Watcher for such a method already initialized");
+            lock (_watchers)
+            {
+                if (_watchers.ContainsKey(targetPair))
+                    throw new InvalidOperationException("Watcher for such a method already initialized");
 
-            var watcher = new DelayedPropertyWatcher<T>(target, targetProperty, timeout);
-            
-            // With no initial value the watcher starts from the object's current value, and no
-            // report is made until the first change.
-            if (initialValue != null)
-                watcher.Initialize(initialValue);
+                var watcher = new DelayedPropertyWatcher<T>(target, targetProperty, timeout);
 
-            watcher.PropertyChanged += NotifyPropertyChanged;
-            _watchers.Add(targetPair, watcher);
+                // With no initial value the watcher starts from the object's current value, and no
+                // report is made until the first change.
+                if (initialValue != null)
+                    watcher.Initialize(initialValue);
+
+                watcher.PropertyChanged += NotifyPropertyChanged;
+                _watchers.Add(targetPair, watcher);
+            }
         }
 
         /// <summary>
@@ -51,33 +54,42 @@ namespace IdleCloser.ControlPanel
                     target, targetMethod
                 );
 
-            _watchers[targetPair].PropertyChanged -= NotifyPropertyChanged;
-            _watchers.Remove(targetPair);
+            lock (_watchers)
+            {
+                _watchers[targetPair].PropertyChanged -= NotifyPropertyChanged;
+                _watchers.Remove(targetPair);
+            }
         }
 
         public void RemoveMatches(Func<INotifyPropertyChanged, string, bool> predicate)
         {
             // ToList copies the matches first, so removing entries does not change the dictionary
             // while it is being enumerated.
-            foreach (var kv in _watchers.Where(kv => predicate(kv.Key.Item1, kv.Key.Item2)).ToList())
-            {
-                kv.Value.PropertyChanged -= NotifyPropertyChanged;
-                _watchers.Remove(kv.Key);
-            }
+            lock (_watchers)
+                foreach (var kv in _watchers.Where(kv => predicate(kv.Key.Item1, kv.Key.Item2)).ToList())
+                {
+                    kv.Value.PropertyChanged -= NotifyPropertyChanged;
+                    _watchers.Remove(kv.Key);
+                }
         }
 
         public void RemoveAll()
         {
-            foreach (var watcher in _watchers.Values)
-                watcher.PropertyChanged -= NotifyPropertyChanged;
+            lock (_watchers)
+            {
+                foreach (var watcher in _watchers.Values)
+                    watcher.PropertyChanged -= NotifyPropertyChanged;
 
-            _watchers.Clear();
+                _watchers.Clear();
+            }
         }
 
         public void Update()
         {
-            foreach (var kv in _watchers)
-                kv.Value.Update();
+            // Adds and removes come from the dispatcher thread while the connection thread updates.
+            lock (_watchers)
+                foreach (var kv in _watchers)
+                    kv.Value.Update();
         }
 
         private void NotifyPropertyChanged(string propertyName, Message newValue)

@@ -8,8 +8,7 @@ namespace IdleCloser.ControlPanel {
 		RemoteServer _server;
 
 		class ViewModel : PropertyChangedNotifier {
-			// Starts as null, not "", so that BoundPasswordBox hooks the box on the first binding.
-			string _password;
+			string _password = "";
 
 			public string Password {
 				get { return _password; }

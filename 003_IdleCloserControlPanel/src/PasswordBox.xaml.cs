@@ -20,7 +20,7 @@ namespace IdleCloser.ControlPanel {
 
 		public static readonly DependencyProperty BoundPasswordProperty =
 			DependencyProperty.RegisterAttached("BoundPassword", typeof(string), 
-				typeof(BoundPasswordBox), new FrameworkPropertyMetadata(string.Empty, BoundPassword_Changed));
+				typeof(BoundPasswordBox), new FrameworkPropertyMetadata(null, BoundPassword_Changed));
 
 		static void BoundPassword_Changed(DependencyObject obj, DependencyPropertyChangedEventArgs e) {
 			var passwordBox = obj as PasswordBox;

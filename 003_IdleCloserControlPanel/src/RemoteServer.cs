@@ -234,14 +234,14 @@ namespace IdleCloser.ControlPanel
 
         private void ProcessClientCloseSettings(int _, ClientAutoCloseSettings settings)
         {
-            // The collection is read on the connection thread and then changed on the dispatcher.
-            // The existence check and the matching object are captured here.
-            var existingSettings = _state.Settings.ClientSettings.FirstOrDefault(e => e.Client == settings.Client);
-            bool existingOverride = (existingSettings != null);
             bool shouldBeOverriden = settings.Override;
 
             _dispatcher.BeginInvoke(() =>
             {
+                // The collection is read and changed on the dispatcher, where the UI changes it too.
+                var existingSettings = _state.Settings.ClientSettings.FirstOrDefault(e => e.Client == settings.Client);
+                bool existingOverride = (existingSettings != null);
+
                 if (existingOverride != shouldBeOverriden)
                 {
                     try
@@ -262,10 +262,9 @@ namespace IdleCloser.ControlPanel
                         _isUpdateFromServer = false;
                     }
                 }
-                else
+                else if (existingOverride)
                 {
-                    // This branch is reached whenever the override state is unchanged, including
-                    // when there is no override and existingSettings is null.
+                    // Both sides have an override, so only its values are taken.
                     existingSettings.CloseAutomatically = settings.CloseAutomatically;
                     existingSettings.IdleTimeout = settings.IdleTimeout;
                 }
