@@ -44,7 +44,7 @@ namespace IdleCloser.ControlPanel {
 
 		void LogInButton_Click(object sender, System.Windows.RoutedEventArgs e) {
 			_failureText.Text = "";
-			_server.LogIn(((ViewModel) DataContext).Password ?? "");
+			_server.LogIn(((ViewModel) DataContext).Password);
 		}
 
 		void ShowConnectionState() {
