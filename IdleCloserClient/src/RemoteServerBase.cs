@@ -96,7 +96,7 @@ namespace IdleCloser.Client
             {
                 Log("Trying to connect to the server at {0}", serverEndPoint);
                 // The TCP port is fixed; the port in the discovered end point is ignored here.
-                client.Connect(serverEndPoint.Address, 18752);
+                client.Connect(serverEndPoint.Address, Common.Protocol.Transmission.PORT);
                 // Connected is raised before the stream exists, so handlers run on the worker
                 // thread ahead of any message exchange.
                 ConnectionState = RemoteServerConnectionState.Connected;

@@ -36,7 +36,7 @@ namespace IdleCloser.Client
                         break;
                 }
 
-                sender.Port = 18752;
+                sender.Port = Common.Protocol.Transmission.PORT;
 
                 return sender;
             }
@@ -62,7 +62,7 @@ namespace IdleCloser.Client
 
         // IDLECLOSER_DISCOVERY_ADDRESS, when set, replaces the broadcast address (e.g. 127.0.0.1).
         private static readonly IPEndPoint BROADCAST_END_POINT = new IPEndPoint(
-            IPAddress.Parse(Environment.GetEnvironmentVariable("IDLECLOSER_DISCOVERY_ADDRESS") ?? "255.255.255.255"), 18751);
+            IPAddress.Parse(Environment.GetEnvironmentVariable("IDLECLOSER_DISCOVERY_ADDRESS") ?? "255.255.255.255"), Common.Protocol.Discovery.PORT);
         private const int SEND_REQUEST_INTERVAL = 5000;
     }
 }
