@@ -274,13 +274,13 @@ namespace IdleCloser.ControlPanel
         private void ProcessChangeAdminPasswordAnswer(int _, ChangeAdminPasswordAnswer answer)
         {
             if (PasswordChangeConfirmationReceived != null)
-                PasswordChangeConfirmationReceived(this, (ChangeAdminPasswordResult)answer.Result);
+                PasswordChangeConfirmationReceived(this, answer.Result);
         }
 
         private void ProcessActivationAnswer(int _, ActivationAnswer answer)
         {
             if (ActivationResultReceived != null)
-               ActivationResultReceived(this, (ActivationResult)answer.Result);
+               ActivationResultReceived(this, answer.Result);
 
             _dispatcher.BeginInvoke(() =>
             {
