@@ -47,11 +47,11 @@ namespace IdleCloser.ControlPanel
         /// <summary>
         /// Throws KeyNotFoundException if the pair is not registered.
         /// </summary>
-        public void Remove(INotifyPropertyChanged target, string targetMethod)
+        public void Remove(INotifyPropertyChanged target, string targetProperty)
         {
             var targetPair =
                 Tuple.Create<INotifyPropertyChanged, string>(
-                    target, targetMethod
+                    target, targetProperty
                 );
 
             lock (_watchers)

@@ -176,9 +176,9 @@ namespace IdleCloser.Server
 				Log("Client {0} updated search criteria: {1}", client, newCriteria);
 				Settings.SearchCriteria = newCriteria;
 				
-				foreach (RemoteClient cc in _clients) {
-					if (cc != client) {
-						cc.SearchCriteria = newCriteria;
+				foreach (RemoteClient other in _clients) {
+					if (other != client) {
+						other.SearchCriteria = newCriteria;
 					}
 				}
 			});
